@@ -42,12 +42,14 @@ namespace SybeMex.Launcher.Services
         }
 
         /// <summary>
-        /// Fixed hosts from which every request URL below is built.
+        /// Hosts from which every request URL below is built: the portal's own unless the
+        /// LAUNCHER_SITE_BASE or LAUNCHER_DOWNLOAD_BASE environment variable names another. The
+        /// client files, the manifest and the updates all come from the download host.
         /// </summary>
-        public static string SiteBase { get { return "https://portal.example"; } }
-        public static string GameCdnBase { get { return "https://downloader.portal.example/games/wotlk/client"; } }
-        public static string GameManifestUrl { get { return "https://downloader.portal.example/games/wotlk/manifest.json"; } }
-        public static string UpdateBase { get { return "https://downloader.portal.example"; } }
+        public static string SiteBase { get { return Environment.GetEnvironmentVariable("LAUNCHER_SITE_BASE") ?? "https://portal.example"; } }
+        public static string GameCdnBase { get { return UpdateBase + "/games/wotlk/client"; } }
+        public static string GameManifestUrl { get { return UpdateBase + "/games/wotlk/manifest.json"; } }
+        public static string UpdateBase { get { return Environment.GetEnvironmentVariable("LAUNCHER_DOWNLOAD_BASE") ?? "https://downloader.portal.example"; } }
 
         public Task<JToken> PostAppAsync(IDictionary<string, string> fields, CancellationToken token = default(CancellationToken))
         {
