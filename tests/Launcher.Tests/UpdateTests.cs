@@ -1,0 +1,76 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using SybeMex.Launcher;
+using SybeMex.Launcher.Services;
+using TestSupport;
+using Xunit;
+
+namespace Launcher.Tests
+{
+    [Collection("launcher")]
+    public class UpdateTests
+    {
+        private readonly LauncherFixture _portal;
+        public UpdateTests(LauncherFixture portal) { _portal = portal; }
+
+        /// <summary>The check that LauncherBridge.CheckLauncherUpdate makes, against this assembly's version.</summary>
+        private static async Task<UpdateManager.Manifest> Check(Launcher launcher)
+        {
+            return launcher.Updates.Parse(await launcher.Api.GetUpdateAsync(), typeof(ApiClient).Assembly.GetName().Version);
+        }
+
+        [Fact]
+        public async Task NewerVersionIsFoundAndStagedWithMatchingFiles()
+        {
+            using (var launcher = new Launcher())
+            {
+                var manifest = await Check(launcher);
+                Assert.True(manifest.Available);
+                Assert.Equal(new Version(2, 1, 0), manifest.Version);
+                var staged = await launcher.Updates.DownloadAsync(manifest);
+                foreach (var file in new[] { "SybeMex Launcher.exe", "lib/Helper.dll" })
+                    Assert.Equal(File.ReadAllBytes(Path.Combine(_portal.UpdateSource, file)), File.ReadAllBytes(Path.Combine(staged.Payload, file)));
+            }
+        }
+
+        [Fact]
+        public async Task BadHashRemovesTheStagingFolder()
+        {
+            string helper = Path.Combine(_portal.UpdateSource, "lib", "Helper.dll");
+            using (var launcher = new Launcher())
+            {
+                var manifest = await Check(launcher);
+                string updates = Path.Combine(SettingsStore.DataDirectory, "Updates");
+                int before = Directory.Exists(updates) ? Directory.GetDirectories(updates).Length : 0;
+                File.WriteAllText(helper, "helper 6.6.6");
+                try
+                {
+                    var error = await Assert.ThrowsAsync<InvalidOperationException>(() => launcher.Updates.DownloadAsync(manifest));
+                    Assert.Equal("Контрольная сумма скачанного файла не совпадает: lib/Helper.dll", error.Message);
+                    Assert.Equal(before, Directory.GetDirectories(updates).Length);
+                }
+                finally { File.WriteAllText(helper, "helper 2.1.0"); }
+            }
+        }
+
+        [Fact]
+        public async Task ScheduleWritesAnApplyScriptWithQuotedPaths()
+        {
+            using (var launcher = new Launcher())
+            {
+                var staged = await launcher.Updates.DownloadAsync(await Check(launcher));
+                string install = Path.Combine(StandIn.TempDir(), "O'Neil Games", "Launcher");
+                Directory.CreateDirectory(install);
+                // There is no PowerShell here: starting it fails once the script is written.
+                Assert.ThrowsAny<Exception>(() => launcher.Updates.Schedule(staged, install, 0));
+                var script = File.ReadAllLines(Path.Combine(staged.Root, "apply-update.ps1"));
+                Assert.Contains("$app = '" + install.Replace("'", "''") + "'", script);
+                Assert.Contains("$payload = '" + staged.Payload + "'", script);
+                Assert.Contains("$entryRelative = 'SybeMex Launcher.exe'", script);
+                Assert.Single(script, line => line.StartsWith("$backup = '") && line.Contains("O''Neil Games"));
+            }
+        }
+    }
+}
