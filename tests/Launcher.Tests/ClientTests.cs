@@ -131,7 +131,7 @@ namespace Launcher.Tests
                 var state = launcher.WaitUntil(s => !launcher.Client.IsRunning);
                 Assert.Equal("cancelled", state.Phase);
                 long kept = new FileInfo(part).Length;
-                Assert.InRange(kept, 1, 1024 * 1024 - 1);
+                Assert.InRange(kept, 1, 2 * 1024 * 1024 - 1);
 
                 Assert.True(launcher.Client.Start(false));
                 long before = launcher.WaitUntil(s => s.Phase == "downloading" && s.CurrentFile == "Data/ruRU/patch-ruRU.MPQ").DownloadedBytes;

@@ -12,7 +12,7 @@ using Xunit;
 namespace Launcher.Tests
 {
     /// <summary>
-    /// One stand-in for every test here, serving a small client (one 1 MiB file, paced so that pause
+    /// One stand-in for every test here, serving a small client (one 2 MiB file, paced so that pause
     /// and cancel can be seen) and the launcher update 2.1.0. The launcher's hosts point at it and
     /// its data folder is a temporary one.
     /// </summary>
@@ -28,7 +28,7 @@ namespace Launcher.Tests
             Write(ClientSource, "SybeMex.exe", "#!/bin/sh\necho \"$PWD $*\" > launched.txt\n");
             Write(ClientSource, "Data/common.MPQ", "common data");
             Write(ClientSource, "Data/ruRU/locale-ruRU.MPQ", "ruRU data");
-            var big = new byte[1024 * 1024];
+            var big = new byte[2 * 1024 * 1024];
             new Random(7).NextBytes(big);
             File.WriteAllBytes(Path.Combine(ClientSource, "Data", "ruRU", "patch-ruRU.MPQ"), big);
             Write(UpdateSource, "SybeMex Launcher.exe", "launcher 2.1.0");
