@@ -17,18 +17,18 @@ namespace Launcher.Tests
     {
         private readonly ApiClient _api = new ApiClient();
 
-        private Task<JToken> App(params string[] pairs)
+        private static Dictionary<string, string> Fields(string[] pairs)
         {
             var fields = new Dictionary<string, string>();
             for (int i = 0; i < pairs.Length; i += 2) fields[pairs[i]] = pairs[i + 1];
-            return _api.PostAppAsync(fields);
+            return fields;
         }
+
+        private Task<JToken> App(params string[] pairs) { return _api.PostAppAsync(Fields(pairs)); }
 
         private Task<JToken> Post(string path, string login, string password, params string[] pairs)
         {
-            var fields = new Dictionary<string, string>();
-            for (int i = 0; i < pairs.Length; i += 2) fields[pairs[i]] = pairs[i + 1];
-            return _api.PostChatAsync("/api/launcher/chat/" + path, fields, login, password);
+            return _api.PostChatAsync("/api/launcher/chat/" + path, Fields(pairs), login, password);
         }
 
         [Fact]

@@ -128,11 +128,9 @@ namespace WebHandler.Tests
             Assert.Equal("Ты в игре?", panel.Items[0].Body);
             Assert.Equal(dm.ThreadId, panel.Items[0].ThreadId);
 
-            Assert.True(SiteResponseOkJson(await ClearNotificationsJson("alice", "alice-pass")));
+            Assert.True(Newtonsoft.Json.Linq.JObject.Parse(await ClearNotificationsJson("alice", "alice-pass")).Value<bool>("ok"));
             Assert.Equal(0, NotificationsPanelResponse.FromJson(await GetNotificationsPanelJson("alice", "alice-pass")).Badge);
         }
-
-        private static bool SiteResponseOkJson(string json) => Newtonsoft.Json.Linq.JObject.Parse(json).Value<bool>("ok");
 
         [Fact]
         public async Task FriendsAndRequests()
