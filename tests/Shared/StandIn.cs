@@ -40,10 +40,13 @@ namespace TestSupport
         public int Port { get; }
         public string Base => "https://localhost:" + Port;
 
+        /// <summary>The folders this test run makes; Dispose removes them.</summary>
+        private static readonly string TempRoot = Path.Combine(Path.GetTempPath(), "sybemex-tests", Guid.NewGuid().ToString("N"));
+
         /// <summary>A new empty folder under the system's temporary folder.</summary>
         public static string TempDir()
         {
-            string path = Path.Combine(Path.GetTempPath(), "sybemex-tests", Guid.NewGuid().ToString("N"));
+            string path = Path.Combine(TempRoot, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(path);
             return path;
         }
@@ -58,6 +61,7 @@ namespace TestSupport
         public void Dispose()
         {
             try { _process.Kill(); _process.WaitForExit(5000); } catch (InvalidOperationException) { }
+            try { Directory.Delete(TempRoot, true); } catch (IOException) { }
         }
     }
 }
