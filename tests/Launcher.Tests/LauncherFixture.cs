@@ -88,9 +88,9 @@ namespace Launcher.Tests
         /// <summary>The counts of the last "Client verification" line of the launcher's log.</summary>
         public static string LastVerification()
         {
-            return File.ReadAllLines(Path.Combine(SettingsStore.DataDirectory, "launcher.log"))
-                .Last(line => line.Contains("Client verification:")).Split(':').Last().Split(',').Take(4)
-                .Aggregate((a, b) => a + "," + b).Trim();
+            string line = File.ReadAllLines(Path.Combine(SettingsStore.DataDirectory, "launcher.log"))
+                .Last(l => l.Contains("Client verification:"));
+            return string.Join(",", line.Split(':').Last().Split(',').Take(4)).Trim();
         }
 
         public void Dispose()
