@@ -113,7 +113,7 @@ namespace Launcher.Tests
                 Assert.True(launcher.Client.IsRunning);
 
                 launcher.Client.Resume();
-                var state = launcher.WaitUntil(s => !launcher.Client.IsRunning);
+                var state = launcher.Finished();
                 Assert.Equal("ready", state.Phase);
                 AssertSameAsServed(launcher.ClientPath, "Data/ruRU/patch-ruRU.MPQ");
             }
@@ -128,7 +128,7 @@ namespace Launcher.Tests
                 Assert.True(launcher.Client.Start(false));
                 launcher.WaitUntil(s => File.Exists(part) && new FileInfo(part).Length > 600 * 1024);
                 launcher.Client.Cancel();
-                var state = launcher.WaitUntil(s => !launcher.Client.IsRunning);
+                var state = launcher.Finished();
                 Assert.Equal("cancelled", state.Phase);
                 long kept = new FileInfo(part).Length;
                 Assert.InRange(kept, 1, 2 * 1024 * 1024 - 1);
@@ -139,7 +139,7 @@ namespace Launcher.Tests
                 // starts at what the part file holds.
                 var first = launcher.WaitUntil(s => s.DownloadedBytes > before || !launcher.Client.IsRunning);
                 Assert.True(first.DownloadedBytes - before >= kept, "the first report counts the bytes already in the part file");
-                Assert.Equal("ready", launcher.WaitUntil(s => !launcher.Client.IsRunning).Phase);
+                Assert.Equal("ready", launcher.Finished().Phase);
                 Assert.False(File.Exists(part));
                 AssertSameAsServed(launcher.ClientPath, "Data/ruRU/patch-ruRU.MPQ");
             }

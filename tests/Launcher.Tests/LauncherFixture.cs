@@ -70,7 +70,14 @@ namespace Launcher.Tests
         internal ClientState Check()
         {
             Assert.True(Client.Start(false));
-            return WaitUntil(s => !Client.IsRunning);
+            return Finished();
+        }
+
+        /// <summary>The state read once the run has ended, not the one read before IsRunning turned false.</summary>
+        internal ClientState Finished()
+        {
+            WaitUntil(s => !Client.IsRunning);
+            return Client.GetState();
         }
 
         internal ClientState WaitUntil(Func<ClientState, bool> done)
