@@ -54,6 +54,9 @@ namespace WebHandler
                     return 0L;
                 }
                 default:
+                    // An object or array is skipped whole, so the reader stands past it and the
+                    // following properties read in their places.
+                    reader.Skip();
                     return 0L;
             }
         }

@@ -42,11 +42,14 @@ namespace WebHandler.Tests
         }
 
         [Fact]
-        public void RepliesWithByteOrderMarkAndNumbersAsTextParse()
+        public void RepliesWithByteOrderMarkAndOddNumberFieldsParse()
         {
             var reply = ChatSendResponse.FromJson("\uFEFF {\"ok\":true,\"id\":\"3000000000\"}\r\n");
             Assert.True(reply.Ok);
             Assert.Equal(3000000000L, reply.Id);
+
+            reply = ChatSendResponse.FromJson("{\"ok\":true,\"id\":{\"value\":5},\"message\":\"sent\"}");
+            Assert.Equal((true, 0L, "sent"), (reply.Ok, reply.Id, reply.Message));
         }
     }
 }
