@@ -31,7 +31,7 @@ namespace Launcher.Tests
             var big = new byte[2 * 1024 * 1024];
             new Random(7).NextBytes(big);
             File.WriteAllBytes(Path.Combine(ClientSource, "Data", "ruRU", "patch-ruRU.MPQ"), big);
-            Write(UpdateSource, "SybeMex Launcher.exe", "launcher 2.1.0");
+            Write(UpdateSource, "SybeMex Launcher.exe", "#!/bin/sh\necho 2.1.0 > started.txt\n");
             Write(UpdateSource, "lib/Helper.dll", "helper 2.1.0");
             Portal = new StandIn(ClientSource, UpdateSource, "2.1.0", paceMs: 10);
             Environment.SetEnvironmentVariable("LAUNCHER_SITE_BASE", Portal.Base);

@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using SybeMex.Launcher;
 using SybeMex.Launcher.Services;
@@ -56,20 +58,47 @@ namespace Launcher.Tests
         }
 
         [Fact]
-        public async Task ScheduleWritesAnApplyScriptWithQuotedPaths()
+        public async Task ScheduledScriptAppliesTheUpdateAndStartsTheNewLauncher()
         {
             using (var launcher = new Launcher())
             {
                 var staged = await launcher.Updates.DownloadAsync(await Check(launcher));
                 string install = Path.Combine(StandIn.TempDir(), "O'Neil Games", "Launcher");
-                Directory.CreateDirectory(install);
-                // There is no PowerShell here: starting it fails once the script is written.
-                Assert.ThrowsAny<Exception>(() => launcher.Updates.Schedule(staged, install, 0));
+                LauncherFixture.Write(install, "SybeMex Launcher.exe", "#!/bin/sh\necho 2.0.0 > started.txt\n");
+                LauncherFixture.Write(install, "settings.json", "{}");
+                Run("chmod", "+x", Path.Combine(staged.Payload, "SybeMex Launcher.exe"));
+                launcher.Updates.Schedule(staged, install, 0);
                 var script = File.ReadAllLines(Path.Combine(staged.Root, "apply-update.ps1"));
                 Assert.Contains("$app = '" + install.Replace("'", "''") + "'", script);
                 Assert.Contains("$payload = '" + staged.Payload + "'", script);
                 Assert.Contains("$entryRelative = 'SybeMex Launcher.exe'", script);
                 Assert.Single(script, line => line.StartsWith("$backup = '") && line.Contains("O''Neil Games"));
+
+                WaitFor(Path.Combine(staged.Root, "apply-update.log"), "UPDATE_OK");
+                Assert.Equal("2.1.0", WaitFor(Path.Combine(install, "started.txt"), "2.1.0").Trim());
+                Assert.Equal("helper 2.1.0", File.ReadAllText(Path.Combine(install, "lib", "Helper.dll")));
+                Assert.Equal("{}", File.ReadAllText(Path.Combine(install, "settings.json")));
+                Assert.Single(Directory.GetDirectories(Path.GetDirectoryName(install)));
+            }
+        }
+
+        /// <summary>Runs chmod, for what a Linux folder holds where Windows needs nothing.</summary>
+        private static void Run(string command, params string[] args)
+        {
+            using (var process = Process.Start(new ProcessStartInfo(command, string.Join(" ", args.Select(a => "\"" + a + "\""))) { UseShellExecute = false }))
+                process.WaitForExit();
+        }
+
+        /// <summary>The file's text once it holds the given text; the apply script runs on its own.</summary>
+        private static string WaitFor(string path, string text)
+        {
+            var watch = Stopwatch.StartNew();
+            while (true)
+            {
+                string content = File.Exists(path) ? File.ReadAllText(path) : "";
+                if (content.Contains(text)) return content;
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(60), "no " + text + " in " + path + ": " + content);
+                Thread.Sleep(50);
             }
         }
     }
