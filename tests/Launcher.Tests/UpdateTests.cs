@@ -82,7 +82,31 @@ namespace Launcher.Tests
             }
         }
 
-        /// <summary>Runs chmod, for what a Linux folder holds where Windows needs nothing.</summary>
+        [Fact]
+        public async Task BackupThatFailsPartwayLeavesTheInstallFolderWholeAndRestartsIt()
+        {
+            using (var launcher = new Launcher())
+            {
+                var staged = await launcher.Updates.DownloadAsync(await Check(launcher));
+                string install = Path.Combine(StandIn.TempDir(), "Launcher");
+                LauncherFixture.Write(install, "SybeMex Launcher.exe", "#!/bin/sh\necho 2.0.0 > started.txt\n");
+                LauncherFixture.Write(install, "settings.json", "{}");
+                Run("chmod", "+x", Path.Combine(install, "SybeMex Launcher.exe"));
+                // A shortcut whose target is gone: the backup cannot copy it.
+                Run("ln", "-s", "gone", Path.Combine(install, "shortcut.lnk"));
+                launcher.Updates.Schedule(staged, install, 0);
+
+                string log = WaitFor(Path.Combine(staged.Root, "apply-update.log"), "ROLLBACK_");
+                Assert.True(log.Contains("ROLLBACK_OK"), log);
+                Assert.Equal("2.0.0", WaitFor(Path.Combine(install, "started.txt"), "2.0.0").Trim());
+                Assert.Equal(new[] { "SybeMex Launcher.exe", "settings.json", "shortcut.lnk", "started.txt" },
+                    Directory.GetFileSystemEntries(install).Select(Path.GetFileName).OrderBy(name => name, StringComparer.Ordinal));
+                Assert.Equal("{}", File.ReadAllText(Path.Combine(install, "settings.json")));
+                Assert.Single(Directory.GetDirectories(Path.GetDirectoryName(install)));
+            }
+        }
+
+        /// <summary>Runs chmod or ln, for what a Linux folder holds where Windows needs nothing.</summary>
         private static void Run(string command, params string[] args)
         {
             using (var process = Process.Start(new ProcessStartInfo(command, string.Join(" ", args.Select(a => "\"" + a + "\""))) { UseShellExecute = false }))

@@ -202,8 +202,9 @@ namespace SybeMex.Launcher.Services
                 WindowStyle = ProcessWindowStyle.Hidden
             };
             // The runas verb requests elevation, which requires UseShellExecute true; it is used
-            // only when a probe file cannot be created in the install folder.
-            if (!CanWrite(installationDirectory)) startInfo.Verb = "runas";
+            // only when a probe file cannot be created in the install folder or in its parent,
+            // where the script creates the backup.
+            if (!CanWrite(installationDirectory) || !CanWrite(Path.GetDirectoryName(installationDirectory.TrimEnd('\\')) ?? installationDirectory)) startInfo.Verb = "runas";
             var process = Process.Start(startInfo);
             if (process == null) throw new InvalidOperationException("Не удалось запустить установку обновления.");
             // Dispose only releases the process handle; the script keeps running and waits for the
@@ -226,11 +227,13 @@ namespace SybeMex.Launcher.Services
                                            ".iw-launcher-backup-" + Guid.NewGuid().ToString("N")));
             // The script waits up to 180 seconds for the launcher to exit, copies the install
             // folder to the backup, copies the payload over it and starts the entry point.
-            // ErrorActionPreference Stop turns cmdlet errors into exceptions; any failure empties
-            // the install folder, restores the backup and starts the launcher again. Files absent
-            // from the payload stay in place on success because the payload is copied over rather
-            // than replacing the folder. Write-UpdateLog retries up to 20 times, 50 ms apart, and
-            // then gives up silently.
+            // ErrorActionPreference Stop turns cmdlet errors into exceptions; any failure after a
+            // complete backup empties the install folder and restores the backup, while a backup
+            // that failed partway is only removed, since nothing was copied over the install
+            // folder yet; either way the launcher is started again. Files absent from the payload
+            // stay in place on success because the payload is copied over rather than replacing
+            // the folder. Write-UpdateLog retries up to 20 times, 50 ms apart, and then gives up
+            // silently.
             return
 "$ErrorActionPreference = 'Stop'\n" +
 "$app = " + app + "\n" +
@@ -239,6 +242,7 @@ namespace SybeMex.Launcher.Services
 "$backup = " + backup + "\n" +
 "$log = " + logPath + "\n" +
 "$launcherPid = " + processId + "\n" +
+"$backupComplete = $false\n" +
 "function Write-UpdateLog([string]$message) {\n" +
 "    for ($attempt = 0; $attempt -lt 20; $attempt++) {\n" +
 "        try { Add-Content -LiteralPath $log -Value ((Get-Date -Format 'yyyy-MM-dd HH:mm:ss') + ' ' + $message) -Encoding UTF8 -ErrorAction Stop; return }\n" +
@@ -264,6 +268,7 @@ namespace SybeMex.Launcher.Services
 "    }\n" +
 "    Write-UpdateLog 'Creating backup.'\n" +
 "    Copy-Tree $app $backup\n" +
+"    $backupComplete = $true\n" +
 "    Write-UpdateLog 'Applying verified files.'\n" +
 "    Copy-Tree $payload $app\n" +
 "    Start-UpdatedLauncher\n" +
@@ -276,8 +281,10 @@ namespace SybeMex.Launcher.Services
 "    if (Test-Path -LiteralPath $backup) {\n" +
 "        try {\n" +
 "            Write-UpdateLog 'ROLLBACK started.'\n" +
-"            Get-ChildItem -LiteralPath $app -Force | Remove-Item -Recurse -Force -ErrorAction Stop\n" +
-"            Copy-Tree $backup $app\n" +
+"            if ($backupComplete) {\n" +
+"                Get-ChildItem -LiteralPath $app -Force | Remove-Item -Recurse -Force -ErrorAction Stop\n" +
+"                Copy-Tree $backup $app\n" +
+"            }\n" +
 "            Start-UpdatedLauncher\n" +
 "            Remove-Item -LiteralPath $backup -Recurse -Force -ErrorAction SilentlyContinue\n" +
 "            Write-UpdateLog 'ROLLBACK_OK'\n" +
