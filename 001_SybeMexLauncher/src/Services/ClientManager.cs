@@ -499,8 +499,12 @@ namespace SybeMex.Launcher.Services
                 }
                 else if (offset > 0 && response.StatusCode != HttpStatusCode.PartialContent) offset = 0;
                 // Create truncates and writes from byte zero. Append continues after the existing
-                // bytes and passes the offset, so reported totals include them.
-                if (!File.Exists(part) || offset == 0)
+                // bytes and passes the offset, so reported totals include them. A 416 body is no
+                // file data and is never written: a kept part stays as it is, and a deleted one
+                // comes back empty, so the size check below sends the next attempt to byte zero.
+                if (response.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
+                    File.Open(part, FileMode.OpenOrCreate).Dispose();
+                else if (!File.Exists(part) || offset == 0)
                 {
                     using (var content = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
                     using (var output = new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true))
