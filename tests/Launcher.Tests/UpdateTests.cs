@@ -106,7 +106,7 @@ namespace Launcher.Tests
             }
         }
 
-        /// <summary>Runs chmod or ln, for what a Linux folder holds where Windows needs nothing.</summary>
+        /// <summary>Runs chmod or ln: Linux starts a launcher only with its exec bit, and ln makes a link.</summary>
         private static void Run(string command, params string[] args)
         {
             using (var process = Process.Start(new ProcessStartInfo(command, string.Join(" ", args.Select(a => "\"" + a + "\""))) { UseShellExecute = false }))
