@@ -6,7 +6,6 @@
 using System;
 using System.IO;
 using System.Text;
-using SybeMex.Launcher.Infrastructure;
 
 namespace SybeMex.Launcher.Infrastructure
 {

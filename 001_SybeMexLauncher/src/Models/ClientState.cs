@@ -3,8 +3,6 @@
  * copies it member by member, and as every member is a number, flag or immutable string, the copy
  * shares nothing mutable with its source.
  */
-using System;
-
 namespace SybeMex.Launcher.Models
 {
     public sealed class ClientState

@@ -3,10 +3,6 @@
  * omitted JSON field keeps: Russian, auto-update on, empty path. StoredSettings pairs those
  * options with a Login and a ProtectedPassword string.
  */
-using System.Security.Cryptography;
-using Newtonsoft.Json;
-using SybeMex.Launcher.Infrastructure;
-
 namespace SybeMex.Launcher.Models
 {
     public sealed class LauncherSettings
