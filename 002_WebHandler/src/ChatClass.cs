@@ -540,7 +540,7 @@ namespace WebHandler
         /// </summary>
         public static async Task<string> GetMessagesJson(long sinceId, int limit)
         {
-            var post = new System.Collections.Generic.Dictionary<string, string>
+            var post = new Dictionary<string, string>
             {
                 { "type", "chat_messages_list" },
                 { "since_id", sinceId.ToString() },
@@ -551,7 +551,7 @@ namespace WebHandler
 
         public static async Task<string> SendMessageJson(string username, string password, string body)
         {
-            var post = new System.Collections.Generic.Dictionary<string, string>
+            var post = new Dictionary<string, string>
             {
                 { "type", "chat_send_message" },
                 { "user", username ?? string.Empty },
@@ -572,7 +572,7 @@ namespace WebHandler
             if (!string.IsNullOrEmpty(siteJson) && SiteResponseOk(siteJson))
                 return SiteThreadsToLauncherJson(siteJson);
 
-            var post = new System.Collections.Generic.Dictionary<string, string>
+            var post = new Dictionary<string, string>
             {
                 { "type", "chat_threads_list" },
                 { "user", username ?? string.Empty },
@@ -592,7 +592,7 @@ namespace WebHandler
             if (!string.IsNullOrEmpty(siteJson) && SiteResponseOk(siteJson))
                 return SiteMessagesToLauncherJson(siteJson);
 
-            var post = new System.Collections.Generic.Dictionary<string, string>
+            var post = new Dictionary<string, string>
             {
                 { "type", "chat_thread_messages" },
                 { "user", username ?? string.Empty },
@@ -624,7 +624,7 @@ namespace WebHandler
             if (!string.IsNullOrEmpty(siteJson) && SiteResponseOk(siteJson))
                 return siteJson;
 
-            var post = new System.Collections.Generic.Dictionary<string, string>
+            var post = new Dictionary<string, string>
             {
                 { "type", "chat_thread_send" },
                 { "user", username ?? string.Empty },
@@ -649,7 +649,7 @@ namespace WebHandler
             if (!string.IsNullOrEmpty(siteJson) && SiteResponseOk(siteJson))
                 return SiteSelfToLauncherProfileJson(siteJson);
 
-            var post = new System.Collections.Generic.Dictionary<string, string>
+            var post = new Dictionary<string, string>
             {
                 { "type", "chat_self_profile" },
                 { "user", username ?? string.Empty },
@@ -662,10 +662,10 @@ namespace WebHandler
         /// Пакет user_id → Profile для подсветки ников.
         /// Ответ: JSON-объект ключ = string(userId), значение = Profile или null.
         /// </summary>
-        public static async Task<string> GetUserProfilesJson(System.Collections.Generic.IEnumerable<long> userIds)
+        public static async Task<string> GetUserProfilesJson(IEnumerable<long> userIds)
         {
             var idsCsv = userIds == null ? string.Empty : string.Join(",", userIds);
-            var post = new System.Collections.Generic.Dictionary<string, string>
+            var post = new Dictionary<string, string>
             {
                 { "type", "chat_user_profiles" },
                 { "user_ids", idsCsv }
@@ -683,7 +683,7 @@ namespace WebHandler
             if (!string.IsNullOrEmpty(siteJson) && SiteResponseOk(siteJson))
                 return siteJson;
 
-            var post = new System.Collections.Generic.Dictionary<string, string>
+            var post = new Dictionary<string, string>
             {
                 { "type", "chat_search_chars" },
                 { "user", username ?? string.Empty },
@@ -703,7 +703,7 @@ namespace WebHandler
             if (!string.IsNullOrEmpty(siteJson) && SiteResponseOk(siteJson))
                 return siteJson;
 
-            var post = new System.Collections.Generic.Dictionary<string, string>
+            var post = new Dictionary<string, string>
             {
                 { "type", "chat_dm_open" },
                 { "user", username ?? string.Empty },
@@ -719,7 +719,7 @@ namespace WebHandler
             if (!string.IsNullOrEmpty(siteJson) && SiteResponseOk(siteJson))
                 return siteJson;
 
-            var post = new System.Collections.Generic.Dictionary<string, string>
+            var post = new Dictionary<string, string>
             {
                 { "type", "chat_notifications_panel" },
                 { "user", username ?? string.Empty },
@@ -739,7 +739,7 @@ namespace WebHandler
             if (!string.IsNullOrEmpty(siteJson) && SiteResponseOk(siteJson))
                 return siteJson;
 
-            var post = new System.Collections.Generic.Dictionary<string, string>
+            var post = new Dictionary<string, string>
             {
                 { "type", "chat_notifications_clear" },
                 { "user", username ?? string.Empty },
@@ -813,7 +813,7 @@ namespace WebHandler
                 // Parsing into a dictionary of objects leaves "ok" as a JSON primitive, so the
                 // bool and string checks below cover the accepted forms and anything else falls
                 // through to false.
-                var o = JsonConvert.DeserializeObject<System.Collections.Generic.Dictionary<string, object>>(json, Converter.Settings);
+                var o = JsonConvert.DeserializeObject<Dictionary<string, object>>(json, Converter.Settings);
                 if (o == null)
                     return false;
                 if (!o.TryGetValue("ok", out var okVal))
@@ -864,7 +864,7 @@ namespace WebHandler
         {
             if (!SiteEnabled)
                 return null;
-            var form = new System.Collections.Generic.Dictionary<string, string>
+            var form = new Dictionary<string, string>
             {
                 { "login", username ?? string.Empty },
                 { "thread_id", threadId.ToString() },
@@ -882,7 +882,7 @@ namespace WebHandler
         {
             if (!SiteEnabled)
                 return null;
-            var fields = new System.Collections.Generic.Dictionary<string, string>
+            var fields = new Dictionary<string, string>
             {
                 { "login", username ?? string.Empty }
             };
@@ -918,7 +918,7 @@ namespace WebHandler
         {
             if (!SiteEnabled)
                 return null;
-            var form = new System.Collections.Generic.Dictionary<string, string>
+            var form = new Dictionary<string, string>
             {
                 { "login", username ?? string.Empty }
             };
@@ -942,7 +942,7 @@ namespace WebHandler
         {
             if (!SiteEnabled)
                 return null;
-            var form = new System.Collections.Generic.Dictionary<string, string>
+            var form = new Dictionary<string, string>
             {
                 { "login", username ?? string.Empty },
                 { "peer_user_id", peerUserId.ToString() }
@@ -999,7 +999,7 @@ namespace WebHandler
         {
             if (!SiteEnabled)
                 return null;
-            var form = new System.Collections.Generic.Dictionary<string, string>
+            var form = new Dictionary<string, string>
             {
                 { "login", username ?? string.Empty },
                 { "name", platformName ?? string.Empty }

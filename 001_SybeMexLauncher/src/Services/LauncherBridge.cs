@@ -345,14 +345,14 @@ namespace SybeMex.Launcher.Services
                 // upload loop itself continues off that thread.
                 var files = _window.Dispatcher.Invoke(() =>
                 {
-                    using (var picker = new System.Windows.Forms.OpenFileDialog())
+                    using (var picker = new OpenFileDialog())
                     {
                         picker.Multiselect = true;
                         picker.Title = mode == "media" ? "Выберите фото или видео" : "Выберите файлы";
                         picker.Filter = mode == "media"
                             ? "Фото и видео|*.jpg;*.jpeg;*.png;*.gif;*.webp;*.mp4;*.webm;*.mov;*.m4v"
                             : "Поддерживаемые файлы|*.jpg;*.jpeg;*.png;*.gif;*.webp;*.mp4;*.webm;*.mov;*.m4v;*.pdf;*.zip;*.txt;*.doc;*.docx;*.ogg";
-                        return picker.ShowDialog(new Win32Window(_window)) == System.Windows.Forms.DialogResult.OK ? picker.FileNames : new string[0];
+                        return picker.ShowDialog(new Win32Window(_window)) == DialogResult.OK ? picker.FileNames : new string[0];
                     }
                 });
                 if (files.Length == 0) return Json.Result(false, null, "cancelled");
