@@ -131,7 +131,7 @@ namespace SybeMex.Launcher.Services
             // Any other non-success status throws. A 200 after a range request means the server
             // sent the whole file instead of part of it, and only the status code tells these two
             // cases apart.
-            if (!response.IsSuccessStatusCode) response.EnsureSuccessStatusCode();
+            response.EnsureSuccessStatusCode();
             return response;
         }
 

@@ -199,10 +199,7 @@ namespace SybeMex.Launcher.Services
             var executable = FindGameExecutable(state.ClientPath);
             if (executable == null) throw new FileNotFoundException("Не найден SybeMex.exe.");
             ConfigureClient(state.ClientPath, _settings.Settings.GameLanguage);
-            var settings = _settings.Settings;
-            var startInfo = new ProcessStartInfoSafe(
-                executable, settings.LaunchArguments, state.ClientPath);
-            startInfo.Start();
+            new ProcessStartInfoSafe(executable, _settings.Settings.LaunchArguments, state.ClientPath).Start();
             Log.Info("Game process started: " + executable);
             return executable;
         }
