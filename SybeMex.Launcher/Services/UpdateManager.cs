@@ -203,7 +203,7 @@ namespace SybeMex.Launcher.Services
             // The runas verb requests elevation, which requires UseShellExecute true; it is used
             // only when a probe file cannot be created in the install folder or in its parent,
             // where the script creates the backup.
-            if (!CanWrite(installationDirectory) || !CanWrite(Path.GetDirectoryName(installationDirectory.TrimEnd('\\')) ?? installationDirectory)) startInfo.Verb = "runas";
+            if (!CanWrite(installationDirectory) || !CanWrite(BackupParent(installationDirectory))) startInfo.Verb = "runas";
             var process = Process.Start(startInfo);
             if (process == null) throw new InvalidOperationException("Не удалось запустить установку обновления.");
             // Dispose only releases the process handle; the script keeps running and waits for the
@@ -222,7 +222,7 @@ namespace SybeMex.Launcher.Services
         {
             string app = Q(installationDirectory), src = Q(payload),
                    entry = Q(entryPoint.Replace('/', '\\')), logPath = Q(log),
-                   backup = Q(Path.Combine(Path.GetDirectoryName(installationDirectory.TrimEnd('\\')) ?? installationDirectory,
+                   backup = Q(Path.Combine(BackupParent(installationDirectory),
                                            ".iw-launcher-backup-" + Guid.NewGuid().ToString("N")));
             // The script waits up to 180 seconds for the launcher to exit, copies the install
             // folder to the backup, copies the payload over it and starts the entry point.
@@ -294,6 +294,11 @@ namespace SybeMex.Launcher.Services
 "}\n";
         }
 
+        /// <summary>
+        /// Folder in which the apply script creates the backup, and which Schedule probes as well:
+        /// the parent of the install folder, or the install folder itself when it has none.
+        /// </summary>
+        static string BackupParent(string installationDirectory) { return Path.GetDirectoryName(installationDirectory.TrimEnd('\\')) ?? installationDirectory; }
         /// <summary>
         /// Uri reports schemes in lowercase, so an exact comparison with "https" is enough.
         /// </summary>
