@@ -487,31 +487,31 @@ namespace SybeMex.Launcher.Services
             long offset = File.Exists(part) ? new FileInfo(part).Length : 0;
             using (var response = await _api.GetFileAsync(file.Url, offset, token).ConfigureAwait(false))
             {
-                // 416 means the requested offset is at or past the end of the file. A part whose
-                // length already equals the manifest size is kept; any other part is deleted and
-                // the offset reset.
+                // 416 means the requested offset is at or past the end of the file. Its body is no
+                // file data and is never written: a part whose length already equals the manifest
+                // size is kept, and any other part is emptied, so the size check below sends the
+                // next attempt to byte zero.
                 if (response.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
                 {
-                    if (file.Size <= 0 || offset != file.Size) { File.Delete(part); offset = 0; }
-                }
-                else if (offset > 0 && response.StatusCode != HttpStatusCode.PartialContent) offset = 0;
-                // Create truncates and writes from byte zero. Append continues after the existing
-                // bytes and passes the offset, so reported totals include them. A 416 body is no
-                // file data and is never written: a kept part stays as it is, and a deleted one
-                // comes back empty, so the size check below sends the next attempt to byte zero.
-                if (response.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
-                    File.Open(part, FileMode.OpenOrCreate).Dispose();
-                else if (!File.Exists(part) || offset == 0)
-                {
-                    using (var content = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
-                    using (var output = new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true))
-                        offset = await CopyStreamAsync(content, output, token, 0, report, addSessionBytes).ConfigureAwait(false);
+                    if (file.Size <= 0 || offset != file.Size) File.Create(part).Dispose();
                 }
                 else
                 {
-                    using (var content = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
-                    using (var output = new FileStream(part, FileMode.Append, FileAccess.Write, FileShare.None, 81920, true))
-                        offset = await CopyStreamAsync(content, output, token, offset, report, addSessionBytes).ConfigureAwait(false);
+                    if (offset > 0 && response.StatusCode != HttpStatusCode.PartialContent) offset = 0;
+                    // Create truncates and writes from byte zero. Append continues after the
+                    // existing bytes and passes the offset, so reported totals include them.
+                    if (!File.Exists(part) || offset == 0)
+                    {
+                        using (var content = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
+                        using (var output = new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true))
+                            offset = await CopyStreamAsync(content, output, token, 0, report, addSessionBytes).ConfigureAwait(false);
+                    }
+                    else
+                    {
+                        using (var content = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
+                        using (var output = new FileStream(part, FileMode.Append, FileAccess.Write, FileShare.None, 81920, true))
+                            offset = await CopyStreamAsync(content, output, token, offset, report, addSessionBytes).ConfigureAwait(false);
+                    }
                 }
             }
             // Compares the part's length on disk, not the copy total, with the manifest size. A
